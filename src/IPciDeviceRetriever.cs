@@ -1,7 +1,6 @@
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Plugins;
 using Torritix.TechHub.TelemetryData;
-using Torritix.TechHub.TelemetryData.Miners.Registry;
 using System.Collections.Generic;
 
 namespace Torritix.TechHub.Plugins
