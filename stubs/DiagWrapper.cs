@@ -53,6 +53,7 @@ namespace PcieDiag
         /// <summary>
         /// Tests each device of the item's bus in address order, reporting the percentage done
         /// after each one and stopping when the cancel flag is set; true when every device passed.
+        /// Each run starts by clearing the flag, so a run after a cancelled one runs normally.
         /// </summary>
         public bool RunTest(int testCase, string itemId, RunTestCallback callback)
         {
