@@ -59,7 +59,7 @@ namespace PcieDiag
         {
             _results.Clear();
             _cancel = false;
-            var devices = Sysfs.Entries(Sysfs.PciDevices).Where(path => $"PCIE:{Sysfs.Bus(path)}" == itemId).ToList();
+            var devices = Sysfs.Entries(Sysfs.PciDevices).Where(path => $"PCIE:{Sysfs.Location(path).Bus}" == itemId).ToList();
             if (!Enum.IsDefined((PciDiagnosticType)testCase) || devices.Count == 0)
             {
                 _results.Add((testCase, itemId, DiagStatus.Fail, UnknownTest, $"Unknown test case {testCase} or item {itemId}"));
@@ -85,7 +85,7 @@ namespace PcieDiag
 
         private static IEnumerable<int> Buses()
         {
-            return Sysfs.Entries(Sysfs.PciDevices).Select(Sysfs.Bus).Distinct();
+            return Sysfs.Entries(Sysfs.PciDevices).Select(path => Sysfs.Location(path).Bus).Distinct();
         }
 
         /// <summary>

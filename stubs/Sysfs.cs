@@ -32,11 +32,12 @@ namespace Stubs
         }
 
         /// <summary>
-        /// The PCI bus number of an address such as 0000:00:1f.2.
+        /// The PCI bus, device and function numbers of an address such as 0000:00:1f.2.
         /// </summary>
-        public static int Bus(string device)
+        public static (int Bus, int Device, int Function) Location(string device)
         {
-            return Convert.ToInt32(Path.GetFileName(device).Split(':')[1], 16);
+            var parts = Path.GetFileName(device).Split(':', '.').Skip(1).Select(part => Convert.ToInt32(part, 16)).ToArray();
+            return (parts[0], parts[1], parts[2]);
         }
     }
 }
