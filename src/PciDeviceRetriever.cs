@@ -364,7 +364,8 @@ namespace Torritix.TechHub.Plugins
         {
             var pciDevices = new Dictionary<string, DeviceEnumeration.DeviceInformation>();
 
-            var systemDriver = new Dictionary<string, string>();
+            // Service names are not case-sensitive, so a device's Service finds its driver in any case.
+            var systemDriver = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             DeviceEnumeration.GetAllDevInfoForEnumerator("PCI", pciDevices);
 
             GetAllSystemDrivers(systemDriver);
@@ -406,10 +407,9 @@ namespace Torritix.TechHub.Plugins
                     DriverDateTimeStamp = Timestamp.FromDateTime(DateTime.SpecifyKind(device.DriverDate, DateTimeKind.Utc)),
                     DriverProvider = device.DriverProvider
                 };
-                // When Service is set, the driver dictionary must hold it as a key, or the indexer
-                // throws. That exception is caught below, and the whole device is skipped. A
-                // device with no service gets a null DriverName.
-                pciDevInfo.DriverName = string.IsNullOrEmpty(device.Service) ? null : systemDriver[device.Service];
+                // A device with no service, or whose service is not in the driver list, gets a null
+                // DriverName.
+                pciDevInfo.DriverName = string.IsNullOrEmpty(device.Service) ? null : systemDriver.GetValueOrDefault(device.Service);
                 pciDevInfo.HardwareId.AddRange(device.HardwareIds);
 
                 SetPciDevicInfo(pciDevInfo, device);
@@ -613,8 +613,8 @@ namespace Torritix.TechHub.Plugins
             // there are no drivers.
             List<ManagementObject>? wmiList = driverWmi.Collection?.OfType<ManagementObject>().ToList();
 
-            // On failure the dictionary is left empty, so any device with a Service then throws in
-            // CreatePciDeviceInfo and is skipped.
+            // On failure the dictionary is left empty, so every device then gets a null DriverName
+            // in CreatePciDeviceInfo.
             if (wmiList == null)
             {
                 _log.Error("Failure executing the Pci Telemetry Data Collection.").Debug("Unknown error during SystemDriver WMI query");

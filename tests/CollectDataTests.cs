@@ -65,13 +65,17 @@ namespace Torritix.TechHub.Plugins.Tests
         }
 
         [Fact]
-        public void DeviceWhoseDriverIsNotListedIsLeftOut()
+        public void DriverIsFoundInAnyCaseAndAnUnlistedOneLeavesNoName()
         {
-            using var tree = new SysfsTree().Driver("ahci")
+            using var tree = new SysfsTree().Driver("AHCI")
                 .Device("0000:00:17.0", 0x8086, 0x2826, 0x010601, driver: "ahci")
                 .Device("0000:00:1f.3", 0x8086, 0x51c8, 0x040300, driver: "unlisted");
 
-            Assert.Equal("AHCI 1.0", Collect().Single().DeviceType);
+            var devices = Collect();
+
+            Assert.Equal(("AHCI 1.0", "Audio Device"), (devices[0].DeviceType, devices[1].DeviceType));
+            Assert.EndsWith(Path.Combine("drivers", "AHCI"), devices[0].DriverName);
+            Assert.Null(devices[1].DriverName);
         }
 
         [Fact]
