@@ -95,7 +95,7 @@ namespace Torritix.TechHub.Plugins
             {
                 // Any failure, cancellation included, is logged and turned into an empty list, so
                 // callers never see an exception from this method.
-                _log.Error("Failure executing the Pci Telemetry Data Collection.").Debug(ex);
+                _log.Error(PciDiagnostic.CollectErrorMessage).Debug(ex);
                 return new List<CommodityDataCommonFormat>();
             }
         }
@@ -379,7 +379,7 @@ namespace Torritix.TechHub.Plugins
                 PciInfoEx? ret = CreatePciDeviceInfo(pciDevices, systemDriver, item.Key);
                 if (ret == null)
                 {
-                    _log.Error("Failure executing the Pci Telemetry Data Collection.").Debug("GetPciSubSystemInfo: Fail to get this pci device info for " + item.Key + ", skip to next.");
+                    _log.Error(PciDiagnostic.CollectErrorMessage).Debug("GetPciSubSystemInfo: Fail to get this pci device info for " + item.Key + ", skip to next.");
                     continue;
                 }
                 pciInfo.Add(ret);
@@ -423,7 +423,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception e)
             {
-                _log.Error("Failure executing the Pci Telemetry Data Collection.").Debug(e, "CreatePciDeviceInfo: An exception occurred while creating a child node in PciInfoEx");
+                _log.Error(PciDiagnostic.CollectErrorMessage).Debug(e, "CreatePciDeviceInfo: An exception occurred while creating a child node in PciInfoEx");
                 // Remove the error entry for correct number of pci device
                 pciDevices.Remove(deviceId);
             }
@@ -617,7 +617,7 @@ namespace Torritix.TechHub.Plugins
             // in CreatePciDeviceInfo.
             if (wmiList == null)
             {
-                _log.Error("Failure executing the Pci Telemetry Data Collection.").Debug("Unknown error during SystemDriver WMI query");
+                _log.Error(PciDiagnostic.CollectErrorMessage).Debug("Unknown error during SystemDriver WMI query");
                 return;
             }
 
