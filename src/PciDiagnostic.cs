@@ -55,7 +55,7 @@ public class PciDiagnostic : BaseDiagnosticPlugin
         {
             return new PciDeviceRetriever(_log);
         });
-        _log.Verbose($"Constructed PciDiagnostic");
+        _log.Verbose("Constructed PciDiagnostic");
     }
 
     /// <summary>
@@ -100,9 +100,9 @@ public class PciDiagnostic : BaseDiagnosticPlugin
         PciDiagnosticArguments arguments, IProgress<ProgressUpdate>? progress, CancellationToken cancellationToken)
     {
         // The datatype guid of the result type is what GetDeviceStatus is queried with.
-        var result = new PciDiagnosticResult().Metadata.GetDatatypeGuid();
+        var datatypeGuid = new PciDiagnosticResult().Metadata.GetDatatypeGuid();
 
-        var devices = GetDeviceStatus(result, itemIDs, progress, GetTestName(), GetTestKey());
+        var devices = GetDeviceStatus(datatypeGuid, itemIDs, progress, GetTestName(), GetTestKey());
         if (!devices.Any())
             return new();
 
