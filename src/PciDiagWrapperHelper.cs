@@ -14,28 +14,28 @@ namespace Torritix.TechHub.Plugins
     {
         private readonly DiagWrapper _wrapper;
 
-        public   PciDiagWrapperHelper()
+        public PciDiagWrapperHelper()
         {
             _wrapper = new DiagWrapper();
         }
-        public   override string GetResultsString() 
+        public override string GetResultsString()
         {
-            return _wrapper.TestResults; 
+            return _wrapper.TestResults;
         }
-        public  override List<string> GetValidItemIds() 
+        public override List<string> GetValidItemIds()
         {
             // Takes the middle field of each comma-separated configuration line; for "a,b,c" that
             // is "b". Greedy matching means with more commas it picks the second-to-last field.
-            Regex _Extractor  = new(@".*,(.*),.*");
-            return _Extractor.Matches(_wrapper.GetConfiguration()).Select(m => m.Groups[1]?.Value).ToList();
+            Regex extractor = new(@".*,(.*),.*");
+            return extractor.Matches(_wrapper.GetConfiguration()).Select(m => m.Groups[1]?.Value).ToList();
         }
 
-        public   override bool Run(int testCase, string itemId, RunTestCallback RunTestcb) 
+        public override bool Run(int testCase, string itemId, RunTestCallback runTestCallback)
         {
-            return _wrapper.RunTest(testCase, itemId, RunTestcb); 
+            return _wrapper.RunTest(testCase, itemId, runTestCallback);
         }
 
-        public  override List<DiagResultInfo> GetResultList()
+        public override List<DiagResultInfo> GetResultList()
         {
             return _wrapper.GetResultList().Select(info =>
             {
@@ -44,10 +44,10 @@ namespace Torritix.TechHub.Plugins
                 return new DiagResultInfo(info.Item1, info.Item2, info.Item3, info.Item4, info.Item5);
             }).ToList();
 
-        } 
-        public   override void SetCancelFlag(bool flag) 
-        { 
-            _wrapper.SetCancelFlag(flag); 
+        }
+        public override void SetCancelFlag(bool flag)
+        {
+            _wrapper.SetCancelFlag(flag);
         }
     }
 }

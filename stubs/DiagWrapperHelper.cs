@@ -49,7 +49,7 @@ namespace Torritix.Common.DiagWrapper.Helper
 
         public virtual List<string> GetValidItemIds() => new();
 
-        public virtual bool Run(int testCase, string itemId, RunTestCallback RunTestcb) => false;
+        public virtual bool Run(int testCase, string itemId, RunTestCallback runTestCallback) => false;
 
         public virtual List<DiagResultInfo> GetResultList() => new();
 
@@ -68,7 +68,7 @@ namespace Torritix.TechHub.Common.Utilities.Helpers
     {
         string GetResultsString();
         List<string> GetValidItemIds();
-        bool Run(int testCase, string itemId, RunTestCallback RunTestcb);
+        bool Run(int testCase, string itemId, RunTestCallback runTestCallback);
         List<DiagResultInfo> GetResultList();
         void SetCancelFlag(bool flag);
     }
