@@ -416,7 +416,7 @@ namespace Torritix.TechHub.Plugins
 
                 return new PciInfoEx
                 {
-                    ItemId = ("Pci_" + deviceId),
+                    ItemId = "Pci_" + deviceId,
                     CollectionTime = DateTimeOffset.UtcNow,
                     Info = pciDevInfo
                 };
@@ -543,7 +543,7 @@ namespace Torritix.TechHub.Plugins
             // above: "PCI", then "PCI Express", then the base class, subclass and programming
             // interface names. Capability is never empty at this point, since "PCI" is always
             // added.
-            pciDevInfo.DeviceType = (pciDevInfo.Capability.Any()) ? pciDevInfo.Capability.Last() : null;
+            pciDevInfo.DeviceType = pciDevInfo.Capability.Any() ? pciDevInfo.Capability.Last() : null;
         }
 
 
@@ -560,7 +560,7 @@ namespace Torritix.TechHub.Plugins
             // for the delimiter still runs, but the index check returns null. Null is also
             // returned when the tag is found but no delimiter follows it, or when the value
             // between them is empty. For "PCI\VEN_8086&DEV_1234&...", the VEN_ value is "8086".
-            return index > 0 && remainder > end ? inputId[end..remainder] : (string?)null;
+            return index > 0 && remainder > end ? inputId[end..remainder] : null;
         }
 
         private static void GetAllDevicesInfo(Dictionary<string, NonPciDeviceInformation> allDevices)
